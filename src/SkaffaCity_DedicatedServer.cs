@@ -5,6 +5,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System.Text;
 using System.Net;
 using System.Net.Sockets;
@@ -135,7 +136,7 @@ public class SkaffaCityServer : MonoBehaviour
         }
         
         // Try to get master server URL from environment if not set
-        if (string.IsNullOrEmpty(masterServerUrl))
+        if (string.IsNullOrEmpty(masterServerUrl) || masterServerUrl == "http://master.example:25566")
         {
             masterServerUrl = System.Environment.GetEnvironmentVariable("MASTER_SERVER_URL") ?? 
                              "http://master.example:25566";
@@ -457,43 +458,52 @@ public class SkaffaCityServer : MonoBehaviour
                 LogMessage($"📦 Received: {packet.type} from {clientEndPoint}");
             }
             
-            string clientKey = clientEndPoint.ToString();
-            
-            // Handle different packet types
-            switch (packet.type)
-            {
-                case "PLAYER_JOIN":
-                    HandlePlayerJoin(packet, clientEndPoint, clientKey);
-                    break;
-                    
-                case "PLAYER_MOVE":
-                    HandlePlayerMove(packet, clientKey);
-                    break;
-                    
-                case "PLAYER_ACTION":
-                    HandlePlayerAction(packet, clientKey);
-                    break;
-                    
-                case "PING":
-                    HandlePing(packet, clientEndPoint);
-                    break;
-                    
-                case "PLAYER_LEAVE":
-                    HandlePlayerLeave(packet, clientKey);
-                    break;
-                    
-                case "CHAT_MESSAGE":
-                    HandleChatMessage(packet, clientKey);
-                    break;
-                    
-                default:
-                    LogMessage($"Unknown packet type: {packet.type}");
-                    break;
-            }
+            HandlePacket(packet, clientEndPoint);
         }
         catch (System.Exception e)
         {
             LogError($"Error processing packet: {e.Message}");
+        }
+    }
+    
+    public void HandlePacket(GamePacket packet, IPEndPoint clientEndPoint)
+    {
+        string clientKey = clientEndPoint.ToString();
+        
+        // Handle different packet types
+        switch (packet.type)
+        {
+            case "PLAYER_JOIN":
+                HandlePlayerJoin(packet, clientEndPoint, clientKey);
+                break;
+                
+            case "PLAYER_MOVE":
+                HandlePlayerMove(packet, clientKey);
+                break;
+                
+            case "PLAYER_ACTION":
+                HandlePlayerAction(packet, clientKey);
+                break;
+                
+            case "PING":
+                HandlePing(packet, clientEndPoint);
+                break;
+                
+            case "PLAYER_LEAVE":
+                HandlePlayerLeave(packet, clientKey);
+                break;
+                
+            case "CHAT_MESSAGE":
+                HandleChatMessage(packet, clientKey);
+                break;
+                
+            case "GET_PLAYER_LIST":
+                SendPacket(clientEndPoint, CreateWorldUpdatePacket());
+                break;
+                
+            default:
+                LogMessage($"Unknown packet type: {packet.type}");
+                break;
         }
     }
     
@@ -561,6 +571,19 @@ public class SkaffaCityServer : MonoBehaviour
             
             playerLogic = playerObj.GetComponent<ServerPlayerLogic>();
         }
+        else
+        {
+            // Headless server: a plain object, no visuals needed
+            playerObj = new GameObject($"Player_{newPlayerId}");
+            playerObj.transform.position = spawnPosition;
+        }
+        
+        if (playerLogic == null)
+        {
+            playerLogic = playerObj.AddComponent<ServerPlayerLogic>();
+        }
+        playerLogic.playerId = newPlayerId;
+        playerLogic.SetUsername(username);
         
         if (playerLogic != null)
         {
@@ -568,7 +591,45 @@ public class SkaffaCityServer : MonoBehaviour
             playerLogic.OnMoneyChanged += (pl, money) => StartCoroutine(SyncPlayerMoneyWithMaster(pl.playerId, pl.username, money));
             playerLogic.OnInventoryChanged += (pl, inv) => StartCoroutine(SyncPlayerInventoryWithMaster(pl.playerId, pl.username, inv));
             playerLogic.OnFactionChanged += (pl, faction) => StartCoroutine(SyncPlayerFactionWithMaster(pl.playerId, pl.username, faction));
+            
+            // Tell the player about its own changes
+            playerLogic.OnMoneyChanged += (pl, money) => SendPlayerUpdate(clientEndPoint, pl, "PLAYER_MONEY", "money", money);
+            playerLogic.OnInventoryChanged += (pl, inv) => SendPlayerUpdate(clientEndPoint, pl, "PLAYER_INVENTORY", "inventory", inv);
+            playerLogic.OnFactionChanged += (pl, faction) => SendPlayerUpdate(clientEndPoint, pl, "PLAYER_FACTION", "factionId", faction);
+            
+            // Hook gameplay events
+            playerLogic.OnDeath += OnPlayerDeath;
+            playerLogic.OnRespawn += OnPlayerRespawn;
+            playerLogic.OnJoin += OnPlayerJoinEvent;
+            playerLogic.OnLeave += OnPlayerLeave;
         }
+        
+        connectedPlayers[newPlayerId] = new ServerPlayer
+        {
+            playerId = newPlayerId,
+            username = username,
+            endPoint = clientEndPoint,
+            position = spawnPosition,
+            rotation = Vector3.zero,
+            lastSeen = Time.realtimeSinceStartup,
+            customData = new Dictionary<string, object> { ["logic"] = playerLogic, ["prefab"] = playerObj }
+        };
+        LogMessage($"✅ Player joined: {username} ({newPlayerId})");
+        FindObjectOfType<ServerNetworkManager>()?.NotifyPlayerJoined(newPlayerId, username);
+        
+        var joinData = new Dictionary<string, object> { ["playerId"] = newPlayerId, ["username"] = username };
+        SendPacket(clientEndPoint, new GamePacket { type = "WELCOME", playerId = newPlayerId, data = joinData });
+        BroadcastToOthers(newPlayerId, new GamePacket { type = "PLAYER_JOINED", playerId = newPlayerId, data = joinData });
+    }
+    
+    private void SendPlayerUpdate(IPEndPoint endPoint, ServerPlayerLogic logic, string type, string key, object value)
+    {
+        SendPacket(endPoint, new GamePacket
+        {
+            type = type,
+            playerId = logic.playerId,
+            data = new Dictionary<string, object> { ["playerId"] = logic.playerId, [key] = value }
+        });
     }
 
     private IEnumerator SyncPlayerMoneyWithMaster(string playerId, string username, int money)
@@ -683,7 +744,7 @@ public class SkaffaCityServer : MonoBehaviour
 
             if (packet.data.ContainsKey("position"))
             {
-                var posDict = packet.data["position"] as Dictionary<string, object>;
+                var posDict = packet.data["position"] as JObject;
                 if (posDict != null)
                 {
                     newPos = new Vector3(Convert.ToSingle(posDict["x"]), Convert.ToSingle(posDict["y"]), Convert.ToSingle(posDict["z"]));
@@ -691,7 +752,7 @@ public class SkaffaCityServer : MonoBehaviour
             }
             if (packet.data.ContainsKey("rotation"))
             {
-                var rotDict = packet.data["rotation"] as Dictionary<string, object>;
+                var rotDict = packet.data["rotation"] as JObject;
                 if (rotDict != null)
                 {
                     newRot = new Vector3(Convert.ToSingle(rotDict["x"]), Convert.ToSingle(rotDict["y"]), Convert.ToSingle(rotDict["z"]));
@@ -737,7 +798,7 @@ public class SkaffaCityServer : MonoBehaviour
         {
             type = "PLAYER_DIED",
             playerId = logic.playerId,
-            data = new Dictionary<string, object> { ["username"] = logic.username }
+            data = new Dictionary<string, object> { ["playerId"] = logic.playerId, ["username"] = logic.username }
         };
         BroadcastToAll(deathPacket);
     }
@@ -750,7 +811,7 @@ public class SkaffaCityServer : MonoBehaviour
         {
             type = "PLAYER_RESPAWNED",
             playerId = logic.playerId,
-            data = new Dictionary<string, object> { ["username"] = logic.username, ["position"] = logic.serverPosition }
+            data = new Dictionary<string, object> { ["playerId"] = logic.playerId, ["username"] = logic.username, ["position"] = logic.serverPosition }
         };
         BroadcastToAll(respawnPacket);
     }
@@ -831,13 +892,14 @@ public class SkaffaCityServer : MonoBehaviour
             
             connectedPlayers.Remove(packet.playerId);
             LogMessage($"👋 Player left: {player.username} ({packet.playerId}) (Prefab cleaned)");
+            FindObjectOfType<ServerNetworkManager>()?.NotifyPlayerLeft(packet.playerId, player.username);
             
             // Broadcast to others
             var leavePacket = new GamePacket
             {
                 type = "PLAYER_LEFT",
                 playerId = packet.playerId,
-                data = new Dictionary<string, object> { ["username"] = player.username }
+                data = new Dictionary<string, object> { ["playerId"] = packet.playerId, ["username"] = player.username }
             };
             
             BroadcastToAll(leavePacket);
@@ -860,7 +922,14 @@ public class SkaffaCityServer : MonoBehaviour
         if (tickCount % Mathf.Max(1, (int)(tickRate / 10f)) != 0) return;
         
         // Create world state packet
-        var worldUpdatePacket = new GamePacket
+        var worldUpdatePacket = CreateWorldUpdatePacket();
+        
+        BroadcastToAll(worldUpdatePacket);
+    }
+    
+    private GamePacket CreateWorldUpdatePacket()
+    {
+        return new GamePacket
         {
             type = "WORLD_UPDATE",
             data = new Dictionary<string, object>
@@ -876,8 +945,6 @@ public class SkaffaCityServer : MonoBehaviour
                 }).ToArray()
             }
         };
-        
-        BroadcastToAll(worldUpdatePacket);
     }
     
     private void CleanupDisconnectedPlayers()
@@ -898,12 +965,14 @@ public class SkaffaCityServer : MonoBehaviour
             var player = connectedPlayers[playerId];
             connectedPlayers.Remove(playerId);
             LogMessage($"⏰ Player timed out: {player.username} ({playerId})");
+            FindObjectOfType<ServerNetworkManager>()?.NotifyPlayerLeft(playerId, player.username);
             
             var timeoutPacket = new GamePacket
             {
                 type = "PLAYER_LEFT",
                 playerId = playerId,
                 data = new Dictionary<string, object> { 
+                    ["playerId"] = playerId,
                     ["username"] = player.username,
                     ["reason"] = "timeout"
                 }
@@ -1097,4 +1166,40 @@ public class SkaffaCityServer : MonoBehaviour
     }
     
     #endregion
+}
+
+[Serializable]
+public class ServerPlayer
+{
+    public string playerId;
+    public string username;
+    public IPEndPoint endPoint;
+    public Vector3 position;
+    public Vector3 rotation;
+    public float lastSeen;
+    public Dictionary<string, object> customData;
+}
+
+[Serializable]
+public class ServerGameObject
+{
+}
+
+public class ReceivedPacket
+{
+    public byte[] data;
+    public IPEndPoint endPoint;
+}
+
+[Serializable]
+public class ServerStatus
+{
+    public string serverId;
+    public bool isRunning;
+    public int playerCount;
+    public int maxPlayers;
+    public float uptime;
+    public int tickCount;
+    public float tickRate;
+    public int port;
 }

@@ -157,7 +157,7 @@ public class UDPGameClient : MonoBehaviour
         
         LogMessage($"Verbinding maken met game server: {gameServerAddress}:{gameServerPort}");
         
-        udpClient = new UdpC();
+        udpClient = new UdpC(0);
         serverEndPoint = new IPEndPoint(IPAddress.Parse(ResolveHostname(gameServerAddress)), gameServerPort);
         
         StartCoroutine(ReceivePackets());
@@ -238,6 +238,7 @@ public class UDPGameClient : MonoBehaviour
             try
             {
                 UdpReceiveResult result = receiveTask.Result;
+                packetsReceived++;
                 string json = Encoding.UTF8.GetString(result.Buffer);
                 HandleIncomingPacket(json);
             }

@@ -26,7 +26,7 @@ public class NetworkSyncManager : MonoBehaviour
     // Singleton instance
     private static NetworkSyncManager _instance;
     
-    private SkaffaCityNetworkManager networkManager;
+    private SkaffaNetworkManager networkManager;
     private Transform localPlayerTransform;
     private GameObject localPlayerObject;
     private float lastSyncTime = 0f;
@@ -66,12 +66,13 @@ public class NetworkSyncManager : MonoBehaviour
         localPlayerId = SystemInfo.deviceUniqueIdentifier;
         
         // Vind network manager
-        networkManager = SkaffaCityNetworkManager.Instance;
+        networkManager = SkaffaNetworkManager.Instance;
         localPlayerId = networkManager.GetCurrentPlayerId();
         
         // Abonneer op respawn event
         UDPGameClient.OnPlayerRespawned += OnPlayerRespawnedFromServer;
         UDPGameClient.OnPlayerJoined += OnPlayerJoinedFromServer;
+        UDPGameClient.OnWorldUpdateReceived += OnWorldUpdateReceived;
     }
     
     private void OnPlayerJoinedFromServer(string joinedPlayerId, RemotePlayer remotePlayer)
@@ -153,6 +154,18 @@ Debug.Log($"[NetworkSync] Lokale speler gespawned via PLAYER_JOINED event: {join
     
     private void OnWorldUpdateReceived(List<RemotePlayer> players)
     {
+        HashSet<string> activePlayerIds = new HashSet<string>();
+        foreach (var player in players)
+        {
+            activePlayerIds.Add(player.playerId);
+            ProcessPlayerData(player.playerId, new Dictionary<string, object>
+            {
+                ["username"] = player.username,
+                ["position"] = JsonConvert.SerializeObject(new[] { player.position.x, player.position.y, player.position.z }),
+                ["rotation"] = JsonConvert.SerializeObject(new[] { player.rotation.x, player.rotation.y, player.rotation.z })
+            });
+        }
+        CleanupInactivePlayers(activePlayerIds);
     }
     
     // Oude HTTP sync methode

@@ -16,5 +16,6 @@ public class ServerPacketHandler : MonoBehaviour
 
     public void Process(GamePacket packet, IPEndPoint endpoint)
     {
+        server.HandlePacket(packet, endpoint);
     }
 }

@@ -34,3 +34,16 @@ public class GameConfig
     public string gameMode;
     public string mapName;
 }
+
+[Serializable]
+public class PerformanceConfig
+{
+    public int? targetFrameRate;
+}
+
+[Serializable]
+public class ServerConfigResponse
+{
+    public bool success;
+    public ServerConfig config;
+}
