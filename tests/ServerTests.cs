@@ -1,0 +1,213 @@
+using System.Linq;
+using System.Net;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+
+public class ServerTests : SceneTest
+{
+    [Fact]
+    public void Launcher_WithoutBatchModeOrServerArguments_SwitchesItselfOff()
+    {
+        GameObject launcher = new GameObject("HeadlessServerLauncher");
+        launcher.AddComponent<HeadlessServerLauncher>();
+        RunFor(0.5f);
+
+        Assert.False(launcher.activeSelf);
+        Assert.Null(Object.FindObjectOfType<SkaffaCityServer>());
+    }
+
+    [Fact]
+    public void HeadlessStart_MasterDown_RunsOnDefaults()
+    {
+        Environment("MASTER_SERVER_URL", $"http://127.0.0.1:{FreePort()}");
+        int port = FreePort();
+        SkaffaCityServer server = StartServer(port);
+        GameObject second = new GameObject("SecondLauncher");
+        second.AddComponent<HeadlessServerLauncher>();
+        RunFor(1f);
+
+        Assert.NotNull(server.GetComponent<ServerNetworkManager>());
+        Assert.True(second == null);
+        Assert.Single(Object.FindObjectsOfType<SkaffaCityServer>());
+        Assert.Equal(50, server.GetServerStatus().maxPlayers);
+        Assert.Equal(30f, server.GetCurrentTickRate());
+        Assert.False(server.GetComponent<ServerNetworkManager>().IsConnectedToMaster());
+        using (Peer peer = new Peer(port, "p1"))
+        {
+            peer.Send("PING", new { timestamp = 42 });
+            Assert.Equal(42, (int)peer.Expect("PONG")["data"]["timestamp"]);
+        }
+    }
+
+    [Fact]
+    public void Master_ConfigRegistrationLobbyAndShutdown()
+    {
+        int port = FreePort();
+        SkaffaCityServer server = StartServer(port);
+        ServerNetworkManager network = server.GetComponent<ServerNetworkManager>();
+        Assert.True(PlayerLoop.Run(() => network.IsRegistered() && server.GetServerStatus().maxPlayers == 16, 10));
+        Assert.Equal(20f, server.GetCurrentTickRate());
+        Assert.Contains("Map: SkaffaCity_Main", log.ToString());
+        string[] listed = GetFromMaster("/api/v1/servers/discover")["servers"].Select(s => (string)s["id"]).ToArray();
+        Assert.Contains($"server-{port}", listed);
+        Assert.Contains($"net-{port}", listed);
+
+        // The lobby lists the registered servers and answers joins
+        int lobbyPort = FreePort();
+        UDPGameServer lobby = new GameObject("UDPGameServer").AddComponent<UDPGameServer>();
+        lobby.listenPort = lobbyPort;
+        lobby.masterServerUrl = masterUrl + "/api/v1/servers/discover";
+        using (Peer visitor = new Peer(lobbyPort, "visitor"))
+        {
+            // The lobby first asks the master 15 s after the start
+            PlayerLoop.AdvanceTime(15f);
+            RunFor(1f);
+            visitor.Send("GET_SERVER_LIST");
+            Assert.Contains(visitor.Expect("SERVER_LIST")["servers"], s => (string)s["id"] == $"server-{port}");
+            visitor.Send("PLAYER_JOIN");
+            Assert.Equal("visitor", (string)visitor.Expect("PLAYER_JOINED")["data"]["id"]);
+            visitor.Send("PLAYER_LEFT");
+            RunFor(0.3f);
+            Assert.Contains("PLAYER_LEFT ontvangen", log.ToString());
+        }
+
+        // Forgotten by the master: the next heartbeat gets 404 and the server registers again
+        PostToMaster("/api/v1/internal/servers/unregister", new { serverId = $"net-{port}" });
+        PlayerLoop.AdvanceTime(31f);
+        Assert.True(PlayerLoop.Run(() => network.IsRegistered() && GetFromMaster("/api/v1/servers/discover")["servers"].Any(s => (string)s["id"] == $"net-{port}"), 10));
+
+        using (Peer peer = new Peer(port, "p1"))
+        {
+            // A join is reported to the master
+            peer.Join();
+            Assert.True(PlayerLoop.Run(() => (int)GetFromMaster("/api/v1/servers/discover")["servers"].First(s => (string)s["id"] == $"net-{port}")["currentPlayers"] == 1, 5));
+
+            Application.Quit();
+            PlayerLoop.Run();
+            Assert.NotNull(peer.Expect("SERVER_SHUTDOWN"));
+            Assert.Contains("Server stopped gracefully", log.ToString());
+            Assert.Empty(GetFromMaster("/api/v1/servers/discover")["servers"]);
+        }
+    }
+
+    [Fact]
+    public void Join_FullLeaveAndTimeout()
+    {
+        int port = FreePort();
+        SkaffaCityServer server = StartServer(port);
+        Assert.True(PlayerLoop.Run(() => server.GetServerStatus().maxPlayers == 16, 10));
+        using (Peer a = new Peer(port, "a"))
+        using (Peer b = new Peer(port, "b"))
+        using (Peer filler = new Peer(port, "filler"))
+        {
+            Assert.Equal("a", (string)a.Join()["data"]["playerId"]);
+            Assert.Equal("b", (string)b.Join()["data"]["playerId"]);
+            Assert.Equal("b", (string)a.Expect("PLAYER_JOINED")["data"]["playerId"]);
+            for (int i = 0; i < 14; i++)
+            {
+                filler.Send("PLAYER_JOIN", new { username = $"filler{i}" }, $"filler{i}");
+            }
+            Assert.True(PlayerLoop.Run(() => server.GetPlayerCount() == 16, 5));
+            filler.Send("PLAYER_JOIN", new { username = "late" }, "late");
+            Assert.Equal("Server is full", (string)filler.Expect("JOIN_REJECTED")["data"]["reason"]);
+
+            a.Send("PLAYER_LEAVE");
+            JObject left = b.Expect("PLAYER_LEFT");
+            Assert.Equal("a", (string)left["data"]["playerId"]);
+            Assert.Equal(15, server.GetPlayerCount());
+
+            // b stays in touch; the silent fillers time out after 30 s
+            PlayerLoop.AdvanceTime(31f);
+            b.Send("PLAYER_ACTION", new { action = "wave" });
+            System.Threading.Thread.Sleep(100);
+            JObject timeout = b.Expect("PLAYER_LEFT", p => (string)p["data"]["reason"] == "timeout");
+            Assert.StartsWith("filler", (string)timeout["data"]["playerId"]);
+            Assert.True(PlayerLoop.Run(() => server.GetPlayerCount() == 1, 5));
+        }
+    }
+
+    [Fact]
+    public void Move_SpeedCheckDeathRespawnAndRewards()
+    {
+        int port = FreePort();
+        StartServer(port);
+        using (Peer a = new Peer(port, "a"))
+        using (Peer watcher = new Peer(port, "watcher"))
+        {
+            a.Join();
+            a.Send("PLAYER_MOVE", new { position = new { x = 1f, y = 0f, z = 0f }, rotation = new { x = 0f, y = 90f, z = 0f } });
+            Assert.NotNull(a.Expect("WORLD_UPDATE", p => (float)p["data"]["players"][0]["position"]["x"] == 1f));
+
+            // Far too fast: the old position stays
+            RunFor(0.2f);
+            a.Send("PLAYER_MOVE", new { position = new { x = 500f, y = 0f, z = 0f } });
+            RunFor(0.3f);
+            a.Clear();
+            Assert.Equal(1f, (float)a.Expect("WORLD_UPDATE")["data"]["players"][0]["position"]["x"]);
+
+            // GET_PLAYER_LIST is answered with the world, to the asker only
+            watcher.Send("GET_PLAYER_LIST");
+            Assert.Equal("a", (string)watcher.Expect("WORLD_UPDATE")["data"]["players"][0]["playerId"]);
+
+            a.Send("PLAYER_MOVE", new { damage = 100, addMoney = 50, addItem = "sword", factionId = 2 });
+            Assert.Equal("a", (string)a.Expect("PLAYER_DIED")["data"]["playerId"]);
+            Assert.Equal(50, (int)a.Expect("PLAYER_MONEY")["data"]["money"]);
+            Assert.Equal("sword", (string)a.Expect("PLAYER_INVENTORY")["data"]["inventory"][0]);
+            Assert.Equal(2, (int)a.Expect("PLAYER_FACTION")["data"]["factionId"]);
+            Assert.Null(a.Expect("PLAYER_RESPAWNED", null, 0.5f));
+            PlayerLoop.AdvanceTime(5f);
+            Assert.Equal("a", (string)a.Expect("PLAYER_RESPAWNED")["data"]["playerId"]);
+
+            Assert.True(PlayerLoop.Run(() =>
+            {
+                JToken record = GetFromMaster("/api/v1/players")["players"].FirstOrDefault(p => (string)p["id"] == "a");
+                return record != null && (int)record["money"] == 50 && (string)record["inventory"][0] == "sword" && (int)record["factionId"] == 2;
+            }, 5));
+        }
+    }
+
+    [Fact]
+    public void ChatActionPingAndBadInput()
+    {
+        int port = FreePort();
+        SkaffaCityServer server = StartServer(port);
+        using (Peer a = new Peer(port, "a"))
+        using (Peer b = new Peer(port, "b"))
+        {
+            a.Join();
+            b.Join();
+            a.Send("CHAT_MESSAGE", new { message = "" });
+            a.Send("CHAT_MESSAGE", new { message = "hallo" });
+            foreach (Peer peer in new[] { a, b })
+            {
+                JObject chat = peer.Expect("CHAT_MESSAGE");
+                Assert.Equal("hallo", (string)chat["data"]["message"]);
+                Assert.Equal("a", (string)chat["data"]["username"]);
+                Assert.Null(peer.Expect("CHAT_MESSAGE", null, 0.3f));
+            }
+
+            a.Send("PLAYER_ACTION", new { action = "wave" });
+            Assert.Equal("wave", (string)b.Expect("PLAYER_ACTION")["data"]["action"]);
+            Assert.Null(a.Expect("PLAYER_ACTION", null, 0.3f));
+
+            a.Send("NO_SUCH_TYPE");
+            a.SendRaw("{ not json");
+            a.Send("PING", new { timestamp = 7 });
+            Assert.Equal(7, (int)a.Expect("PONG")["data"]["timestamp"]);
+            Assert.Contains("Unknown packet type: NO_SUCH_TYPE", log.ToString());
+            Assert.Contains("Error processing packet", log.ToString());
+
+            // ServerPacketHandler hands a packet to the server's own handling
+            ServerPacketHandler handler = new GameObject("Handler").AddComponent<ServerPacketHandler>();
+            handler.Process(new GamePacket { type = "PING", data = new() { ["timestamp"] = 9 } }, new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)b.socket.Client.LocalEndPoint).Port));
+            Assert.Equal(9, (int)b.Expect("PONG")["data"]["timestamp"]);
+            Assert.Equal(2, server.GetServerStatus().playerCount);
+        }
+    }
+
+    private static void Environment(string name, string value)
+    {
+        System.Environment.SetEnvironmentVariable(name, value);
+    }
+}
