@@ -37,7 +37,6 @@ public abstract class SceneTest : IDisposable
     public void Dispose()
     {
         PlayerLoop.Reset();
-        File.WriteAllText("/tmp/testlog-" + GetType().Name + Guid.NewGuid() + ".txt", log.ToString());
         master.Stop();
         Console.SetOut(console);
         foreach (string name in settings)

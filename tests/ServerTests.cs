@@ -124,6 +124,7 @@ public class ServerTests : SceneTest
             JObject timeout = b.Expect("PLAYER_LEFT", p => (string)p["data"]["reason"] == "timeout");
             Assert.StartsWith("filler", (string)timeout["data"]["playerId"]);
             Assert.True(PlayerLoop.Run(() => server.GetPlayerCount() == 1, 5));
+            Assert.Contains("Server Stats - Players:", log.ToString());
         }
     }
 
