@@ -69,7 +69,7 @@ public class MasterServer
             JObject body = method == "POST" ? JObject.Parse(new StreamReader(context.Request.InputStream).ReadToEnd()) : new JObject();
             result = Route(method, path, body, context.Request.RemoteEndPoint);
         }
-        catch (JsonException e)
+        catch (Exception e) when (e is JsonException || e is ArgumentException || e is FormatException)
         {
             result = Fail(400, $"Invalid request body: {e.Message}");
         }
