@@ -27,7 +27,10 @@ public abstract class SceneTest : IDisposable
     protected SceneTest()
     {
         Console.SetOut(TextWriter.Synchronized(log));
-        int port = FreePort();
+        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
         masterUrl = $"http://127.0.0.1:{port}";
         master = new MasterServer(port);
         master.Start();
