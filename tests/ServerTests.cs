@@ -20,7 +20,7 @@ public class ServerTests : SceneTest
     [Fact]
     public void HeadlessStart_MasterDown_RunsOnDefaults()
     {
-        Environment("MASTER_SERVER_URL", $"http://127.0.0.1:{FreePort()}");
+        System.Environment.SetEnvironmentVariable("MASTER_SERVER_URL", $"http://127.0.0.1:{FreePort()}");
         int port = FreePort();
         SkaffaCityServer server = StartServer(port);
         GameObject second = new GameObject("SecondLauncher");
@@ -205,10 +205,5 @@ public class ServerTests : SceneTest
             Assert.Equal(9, (int)b.Expect("PONG")["data"]["timestamp"]);
             Assert.Equal(2, server.GetServerStatus().playerCount);
         }
-    }
-
-    private static void Environment(string name, string value)
-    {
-        System.Environment.SetEnvironmentVariable(name, value);
     }
 }

@@ -47,8 +47,13 @@ public class MasterServer
                 {
                     Handle(listener.GetContext());
                 }
-                catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException || e is InvalidOperationException)
+                catch (Exception e)
                 {
+                    // A caller that went away, or the listener closed
+                    if (listener.IsListening)
+                    {
+                        Console.WriteLine($"[MASTER] {e.Message}");
+                    }
                 }
             }
         }) { IsBackground = true }.Start();
@@ -67,7 +72,7 @@ public class MasterServer
         try
         {
             JObject body = method == "POST" ? JObject.Parse(new StreamReader(context.Request.InputStream).ReadToEnd()) : new JObject();
-            result = Route(method, path, body, context.Request.RemoteEndPoint);
+            result = Route(method, path, body);
         }
         catch (Exception e) when (e is JsonException || e is ArgumentException || e is FormatException)
         {
@@ -81,7 +86,7 @@ public class MasterServer
         context.Response.Close();
     }
 
-    private (int, JObject) Route(string method, string path, JObject body, IPEndPoint remote)
+    private (int, JObject) Route(string method, string path, JObject body)
     {
         switch (method + " " + path)
         {
@@ -105,7 +110,7 @@ public class MasterServer
                 return Ok("servers", new JArray(servers.Values));
             case "POST /api/v1/servers/register":
             case "POST /api/v1/internal/servers/register":
-                return RegisterServer(body, remote);
+                return RegisterServer(body);
             case "POST /api/v1/servers/heartbeat":
             case "POST /api/v1/internal/servers/heartbeat":
             case "POST /api/v1/internal/servers/status":
@@ -220,14 +225,15 @@ public class MasterServer
         return Ok();
     }
 
-    private (int, JObject) RegisterServer(JObject body, IPEndPoint remote)
+    // It listens on 127.0.0.1 only: every server that registers runs on this machine
+    private (int, JObject) RegisterServer(JObject body)
     {
         string serverId = Required(body, "serverId");
         servers[serverId] = new JObject
         {
             ["id"] = serverId,
             ["name"] = body["name"] ?? serverId,
-            ["ip"] = remote.Address.ToString(),
+            ["ip"] = "127.0.0.1",
             ["port"] = body["port"] ?? body["serverPort"],
             ["currentPlayers"] = body["currentPlayers"] ?? 0,
             ["maxPlayers"] = body["maxPlayers"],
