@@ -424,7 +424,15 @@ public class SkaffaCityServer : MonoBehaviour
             while (isRunning)
             {
                 IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 0);
-                byte[] data = udpServer.Receive(ref remoteEP);
+                byte[] data;
+                try
+                {
+                    data = udpServer.Receive(ref remoteEP);
+                }
+                catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset)
+                {
+                    continue; // A client closed its port after a reply
+                }
                 
                 lock (packetQueueLock)
                 {
@@ -726,7 +734,7 @@ public class SkaffaCityServer : MonoBehaviour
     
     private void HandlePlayerMove(GamePacket packet, string clientKey)
     {
-        if (!connectedPlayers.ContainsKey(packet.playerId)) return;
+        if (!connectedPlayers.ContainsKey(packet.playerId) || connectedPlayers[packet.playerId].endPoint.ToString() != clientKey) return;
         
         var player = connectedPlayers[packet.playerId];
         player.lastSeen = Time.realtimeSinceStartup;
@@ -828,10 +836,11 @@ public class SkaffaCityServer : MonoBehaviour
     
     private void HandlePlayerAction(GamePacket packet, string clientKey)
     {
-        if (!connectedPlayers.ContainsKey(packet.playerId)) return;
+        if (!connectedPlayers.ContainsKey(packet.playerId) || connectedPlayers[packet.playerId].endPoint.ToString() != clientKey) return;
         
         // Update player's last seen time
         connectedPlayers[packet.playerId].lastSeen = Time.realtimeSinceStartup;
+        (connectedPlayers[packet.playerId].customData["logic"] as ServerPlayerLogic)?.RefreshTimeout();
         
         // Broadcast action to other players
         BroadcastToOthers(packet.playerId, packet);
@@ -839,7 +848,7 @@ public class SkaffaCityServer : MonoBehaviour
     
     private void HandleChatMessage(GamePacket packet, string clientKey)
     {
-        if (!connectedPlayers.ContainsKey(packet.playerId)) return;
+        if (!connectedPlayers.ContainsKey(packet.playerId) || connectedPlayers[packet.playerId].endPoint.ToString() != clientKey) return;
         
         var player = connectedPlayers[packet.playerId];
         string message = packet.data != null && packet.data.ContainsKey("message") ? 
@@ -876,7 +885,7 @@ public class SkaffaCityServer : MonoBehaviour
     
     private void HandlePlayerLeave(GamePacket packet, string clientKey)
     {
-        if (connectedPlayers.ContainsKey(packet.playerId))
+        if (connectedPlayers.ContainsKey(packet.playerId) && connectedPlayers[packet.playerId].endPoint.ToString() == clientKey)
         {
             var player = connectedPlayers[packet.playerId];
             

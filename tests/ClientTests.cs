@@ -84,6 +84,8 @@ public class ClientTests : SceneTest
             NetworkSyncManager sync = NetworkSyncManager.Instance;
             Assert.True(PlayerLoop.Run(() => Object.FindObjectsOfType<NetworkPlayer>().Any(p => p.username == "bob"), 5));
             Assert.Contains("joined bob", events);
+            NetworkPlayer bobPlayer = Object.FindObjectsOfType<NetworkPlayer>().First(p => p.username == "bob");
+            bobPlayer.factionId = 2;
             PlayerLoop.AdvanceTime(5f);
             Assert.True(PlayerLoop.Run(() => scene.playersText.text.Contains("bob"), 5));
 
@@ -103,11 +105,21 @@ public class ClientTests : SceneTest
             client.transform.position = new Vector3(3f, 0f, 0f);
             Assert.NotNull(bob.Expect("WORLD_UPDATE", p => p["data"]["players"].Any(q => (string)q["playerId"] == "user-1" && (float)q["position"]["x"] == 3f)));
 
+            // World updates carry no faction: the one held stays
+            Assert.Equal(2, bobPlayer.factionId);
+
             // Past maxViewDistance bob is hidden, but still held
             sync.maxViewDistance = 5f;
             bob.Send("PLAYER_MOVE", new { position = new { x = 20f, y = 0f, z = 0f } });
             Assert.True(PlayerLoop.Run(() => Object.FindObjectsOfType<NetworkPlayer>().Length == 0, 5));
             Assert.Equal(1, sync.GetPlayerCount());
+
+            // Stopped, the world updates that still come add no one; started again, bob is back
+            sync.StopSyncing();
+            RunFor(0.5f);
+            Assert.Equal(0, sync.GetPlayerCount());
+            sync.StartSyncing();
+            Assert.True(PlayerLoop.Run(() => sync.GetPlayerCount() == 1, 5));
             Assert.True(client.GetPing() > 0f);
 
             bob.Send("PLAYER_LEAVE");

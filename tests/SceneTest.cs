@@ -18,7 +18,7 @@ using Xunit;
 /// </summary>
 public abstract class SceneTest : IDisposable
 {
-    private static readonly string[] settings = { "UNITY_HEADLESS", "SERVER_PORT", "SKAFFA_SERVER_ID", "MASTER_SERVER_URL" };
+    private static readonly string[] settings = { "UNITY_HEADLESS", "SERVER_PORT", "SKAFFA_SERVER_ID", "MASTER_SERVER_URL", "SERVER_SECRET" };
     protected readonly StringWriter log = new StringWriter();
     protected readonly string masterUrl;
     private readonly MasterServer master;

@@ -1,5 +1,8 @@
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
@@ -20,13 +23,30 @@ public class ServerTests : SceneTest
     [Fact]
     public void HeadlessStart_MasterDown_RunsOnDefaults()
     {
-        System.Environment.SetEnvironmentVariable("MASTER_SERVER_URL", $"http://127.0.0.1:{FreePort()}");
+        TcpListener deadMaster = new TcpListener(IPAddress.Loopback, 0);
+        deadMaster.Start();
+        System.Environment.SetEnvironmentVariable("MASTER_SERVER_URL", $"http://127.0.0.1:{((IPEndPoint)deadMaster.LocalEndpoint).Port}");
+        System.Environment.SetEnvironmentVariable("SERVER_SECRET", "geheim");
         int port = FreePort();
         SkaffaCityServer server = StartServer(port);
         GameObject second = new GameObject("SecondLauncher");
         second.AddComponent<HeadlessServerLauncher>();
         RunFor(1f);
+        string requests = "";
+        while (deadMaster.Pending())
+        {
+            using (TcpClient caller = deadMaster.AcceptTcpClient())
+            {
+                byte[] buffer = new byte[8192];
+                requests += Encoding.UTF8.GetString(buffer, 0, caller.GetStream().Read(buffer, 0, buffer.Length));
+            }
+        }
+        deadMaster.Stop();
 
+        // The token is signed with the secret and does not carry it
+        string token = Encoding.UTF8.GetString(System.Convert.FromBase64String(Regex.Match(requests, @"X-Server-Token: (\S+)").Groups[1].Value));
+        Assert.StartsWith($"net-{port}:", token);
+        Assert.DoesNotContain("geheim", token);
         Assert.NotNull(server.GetComponent<ServerNetworkManager>());
         Assert.True(second == null);
         Assert.Single(Object.FindObjectsOfType<SkaffaCityServer>());
@@ -71,6 +91,9 @@ public class ServerTests : SceneTest
             RunFor(0.3f);
             Assert.Contains("PLAYER_LEFT ontvangen", log.ToString());
         }
+        Object.Destroy(lobby.gameObject);
+        RunFor(0.1f);
+        new UdpClient(lobbyPort).Dispose();
 
         // Forgotten by the master: the next heartbeat gets 404 and the server registers again
         PostToMaster("/api/v1/internal/servers/unregister", new { serverId = $"net-{port}" });
@@ -117,13 +140,17 @@ public class ServerTests : SceneTest
             Assert.Equal("a", (string)left["data"]["playerId"]);
             Assert.Equal(15, server.GetPlayerCount());
 
-            // b stays in touch; the silent fillers time out after 30 s
-            PlayerLoop.AdvanceTime(31f);
+            // b stays in touch without moving; the silent fillers time out after 30 s
+            PlayerLoop.AdvanceTime(20f);
             b.Send("PLAYER_ACTION", new { action = "wave" });
-            System.Threading.Thread.Sleep(100);
+            RunFor(0.3f);
+            PlayerLoop.AdvanceTime(11f);
             JObject timeout = b.Expect("PLAYER_LEFT", p => (string)p["data"]["reason"] == "timeout");
             Assert.StartsWith("filler", (string)timeout["data"]["playerId"]);
             Assert.True(PlayerLoop.Run(() => server.GetPlayerCount() == 1, 5));
+            Assert.Single(Object.FindObjectsOfType<ServerPlayerLogic>());
+            b.Send("PLAYER_MOVE", new { position = new { x = 1f, y = 0f, z = 0f } });
+            Assert.NotNull(b.Expect("WORLD_UPDATE", p => (float)p["data"]["players"][0]["position"]["x"] == 1f));
             Assert.Contains("Server Stats - Players:", log.ToString());
         }
     }
@@ -151,6 +178,11 @@ public class ServerTests : SceneTest
             watcher.Send("GET_PLAYER_LIST");
             Assert.Equal("a", (string)watcher.Expect("WORLD_UPDATE")["data"]["players"][0]["playerId"]);
 
+            // 20 s later, 199 m on: within the speed limit
+            PlayerLoop.AdvanceTime(20f);
+            a.Send("PLAYER_MOVE", new { position = new { x = 200f, y = 0f, z = 0f } });
+            Assert.NotNull(a.Expect("WORLD_UPDATE", p => (float)p["data"]["players"][0]["position"]["x"] == 200f));
+
             a.Send("PLAYER_MOVE", new { damage = 100, addMoney = 50, addItem = "sword", factionId = 2 });
             Assert.Equal("a", (string)a.Expect("PLAYER_DIED")["data"]["playerId"]);
             Assert.Equal(50, (int)a.Expect("PLAYER_MONEY")["data"]["money"]);
@@ -158,7 +190,9 @@ public class ServerTests : SceneTest
             Assert.Equal(2, (int)a.Expect("PLAYER_FACTION")["data"]["factionId"]);
             Assert.Null(a.Expect("PLAYER_RESPAWNED", null, 0.5f));
             PlayerLoop.AdvanceTime(5f);
-            Assert.Equal("a", (string)a.Expect("PLAYER_RESPAWNED")["data"]["playerId"]);
+            JObject respawned = a.Expect("PLAYER_RESPAWNED");
+            Assert.Equal("a", (string)respawned["data"]["playerId"]);
+            Assert.InRange((float)respawned["data"]["position"]["x"], -100f, 100f);
 
             Assert.True(PlayerLoop.Run(() =>
             {
@@ -180,6 +214,7 @@ public class ServerTests : SceneTest
             b.Join();
             a.Send("CHAT_MESSAGE", new { message = "" });
             a.Send("CHAT_MESSAGE", new { message = "hallo" });
+            b.Send("CHAT_MESSAGE", new { message = "namens a" }, "a");
             foreach (Peer peer in new[] { a, b })
             {
                 JObject chat = peer.Expect("CHAT_MESSAGE");

@@ -36,12 +36,25 @@ public class UDPGameServer : MonoBehaviour
         {
             if (udpServer.Available > 0)
             {
-                byte[] data = udpServer.Receive(ref remoteEP);
+                byte[] data;
+                try
+                {
+                    data = udpServer.Receive(ref remoteEP);
+                }
+                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset)
+                {
+                    continue; // Een client sloot zijn poort na een antwoord
+                }
                 string msg = Encoding.UTF8.GetString(data);
                 HandleMessage(msg, remoteEP);
             }
             yield return null;
         }
+    }
+
+    void OnDestroy()
+    {
+        udpServer?.Close();
     }
 
     void HandleMessage(string msg, IPEndPoint sender)

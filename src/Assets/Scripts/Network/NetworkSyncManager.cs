@@ -154,6 +154,7 @@ Debug.Log($"[NetworkSync] Lokale speler gespawned via PLAYER_JOINED event: {join
     
     private void OnWorldUpdateReceived(List<RemotePlayer> players)
     {
+        if (!enabled) return; // Gestopt met synchroniseren (StopSyncing)
         HashSet<string> activePlayerIds = new HashSet<string>();
         foreach (var player in players)
         {
@@ -268,7 +269,7 @@ Debug.Log($"[NetworkSync] Lokale speler gespawned via PLAYER_JOINED event: {join
             
             // Update health
             Health healthComponent = playerObject.GetComponent<Health>();
-            if (healthComponent != null)
+            if (healthComponent != null && playerData.ContainsKey("health"))
             {
                 healthComponent.SetHealthFromNetwork((int)health);
             }
@@ -277,7 +278,7 @@ Debug.Log($"[NetworkSync] Lokale speler gespawned via PLAYER_JOINED event: {join
             NetworkPlayer networkPlayer = playerObject.GetComponent<NetworkPlayer>();
             if (networkPlayer != null)
             {
-                networkPlayer.factionId = factionId;
+                if (playerData.ContainsKey("factionId")) networkPlayer.factionId = factionId;
                 networkPlayer.username = username;
             }
         }

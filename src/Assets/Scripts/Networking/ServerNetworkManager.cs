@@ -80,7 +80,7 @@ public class ServerNetworkManager : MonoBehaviour
         }
         
         // Also check the alternative environment variable name
-        if (string.IsNullOrEmpty(masterServerUrl) || masterServerUrl == "https://masterserver.example:25566")
+        if (string.IsNullOrEmpty(masterServerUrl) || masterServerUrl == "http://masterserver.example:25566")
         {
             string alternativeMasterUrlEnv = Environment.GetEnvironmentVariable("SKAFFA_MASTER_URL");
             if (!string.IsNullOrEmpty(alternativeMasterUrlEnv))
@@ -333,10 +333,19 @@ public class ServerNetworkManager : MonoBehaviour
 
     private string GenerateServerToken()
     {
-        // Generate a simple server authentication token
-        string secret = Environment.GetEnvironmentVariable("SERVER_SECRET") ?? "default-secret";
-        string tokenData = $"{serverId}:{secret}:{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 60000}"; // Valid for 1 minute
-        return Convert.ToBase64String(Encoding.UTF8.GetBytes(tokenData));
+        // Generate a server authentication token, signed with the secret (HMAC-SHA256); no secret, no token
+        string secret = Environment.GetEnvironmentVariable("SERVER_SECRET");
+        if (string.IsNullOrEmpty(secret))
+        {
+            return "";
+        }
+        long minute = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 60000; // Valid for 1 minute
+        using (var hmac = new System.Security.Cryptography.HMACSHA256(Encoding.UTF8.GetBytes(secret)))
+        {
+            string signature = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes($"{serverId}:{minute}")));
+            string tokenData = $"{serverId}:{signature}:{minute}";
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(tokenData));
+        }
     }
 
     private float GetCPUUsage()

@@ -101,6 +101,7 @@ public class ServerPlayerLogic : MonoBehaviour
         health = maxHealth;
         // Random respawn
         var spawn = new Vector3(UnityEngine.Random.Range(-100, 100), 1.5f, UnityEngine.Random.Range(-100, 100));
+        lastMoveCheckPos = spawn; // Teleport, geen beweging: buiten de snelheidscheck
         SetPosition(spawn, Vector3.zero);
         OnRespawn?.Invoke(this);
     }
