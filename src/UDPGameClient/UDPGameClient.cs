@@ -1,5 +1,3 @@
-using UdpC = System.Net.Sockets.UdpClient;
-using IPEndPoint = System.Net.IPEndPoint;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -94,7 +92,7 @@ public class UDPGameClient : MonoBehaviour
         }
     }
 
-    private UdpC udpClient;
+    private UdpClient udpClient;
     private IPEndPoint serverEndPoint;
     private bool isConnected = false;
     private bool isConnecting = false;
@@ -157,7 +155,7 @@ public class UDPGameClient : MonoBehaviour
         
         LogMessage($"Verbinding maken met game server: {gameServerAddress}:{gameServerPort}");
         
-        udpClient = new UdpC(0);
+        udpClient = new UdpClient(0);
         serverEndPoint = new IPEndPoint(IPAddress.Parse(ResolveHostname(gameServerAddress)), gameServerPort);
         
         StartCoroutine(ReceivePackets());

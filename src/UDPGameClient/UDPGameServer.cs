@@ -7,7 +7,6 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.Networking;
 using Newtonsoft.Json;
-using UdpC = System.Net.Sockets.UdpClient;
 
 public class UDPGameServer : MonoBehaviour
 {
@@ -16,14 +15,14 @@ public class UDPGameServer : MonoBehaviour
     public float serverListRefreshInterval = 15f;
     public string masterServerUrl = "https://masterserver.example:25566/api/v1/servers/discover";
 
-    private UdpC udpServer;
+    private UdpClient udpServer;
     private IPEndPoint remoteEP;
     private List<GameServerInfo> cachedServerList = new List<GameServerInfo>();
     private float lastServerListUpdate = 0f;
 
     void Start()
     {
-        udpServer = new UdpC(listenPort);
+        udpServer = new UdpClient(listenPort);
         remoteEP = new IPEndPoint(IPAddress.Any, 0);
         StartCoroutine(ListenLoop());
         StartCoroutine(ServerListRefreshLoop());
