@@ -777,23 +777,19 @@ public class SkaffaCityServer : MonoBehaviour
             // Process other Universal Minigame Events from client
             if (packet.data.ContainsKey("damage"))
             {
-                var dmg = Convert.ToInt32(packet.data["damage"]);
-                logic.TakeDamage(dmg, "move-packet");
+                logic.TakeDamage(Convert.ToInt32(packet.data["damage"]), "move-packet");
             }
             if (packet.data.ContainsKey("addMoney"))
             {
-                var add = Convert.ToInt32(packet.data["addMoney"]);
-                logic.AddMoney(add);
+                logic.AddMoney(Convert.ToInt32(packet.data["addMoney"]));
             }
             if (packet.data.ContainsKey("addItem"))
             {
-                var item = packet.data["addItem"].ToString();
-                logic.AddItem(item);
+                logic.AddItem(packet.data["addItem"].ToString());
             }
             if (packet.data.ContainsKey("factionId"))
             {
-                var fac = Convert.ToInt32(packet.data["factionId"]);
-                logic.SetFaction(fac);
+                logic.SetFaction(Convert.ToInt32(packet.data["factionId"]));
             }
         }
     }

@@ -260,18 +260,15 @@ public class UDPGameClient : MonoBehaviour
             switch (type)
             {
                 case "PLAYER_JOINED":
-                    var joinPacket = JsonConvert.DeserializeObject<GamePacket>(json);
-                    HandlePlayerJoined(joinPacket);
+                    HandlePlayerJoined(JsonConvert.DeserializeObject<GamePacket>(json));
                     break;
 
                 case "WORLD_UPDATE":
-                    var worldUpdatePacket = JsonConvert.DeserializeObject<GamePacket>(json);
-                    HandleWorldUpdate(worldUpdatePacket);
+                    HandleWorldUpdate(JsonConvert.DeserializeObject<GamePacket>(json));
                     break;
 
                 case "PLAYER_MOVED":
-                    var movePacket = JsonConvert.DeserializeObject<GamePacket>(json);
-                    HandlePlayerMoved(movePacket);
+                    HandlePlayerMoved(JsonConvert.DeserializeObject<GamePacket>(json));
                     break;
 
                 case "WELCOME":
@@ -294,39 +291,31 @@ public class UDPGameClient : MonoBehaviour
                     break;
 
                 case "PLAYER_LEFT":
-                    var leftPacket = JsonConvert.DeserializeObject<GamePacket>(json);
-                    HandlePlayerLeft(leftPacket);
+                    HandlePlayerLeft(JsonConvert.DeserializeObject<GamePacket>(json));
                     break;
                 
                 case "CHAT_MESSAGE":
-                    var chatPacket = JsonConvert.DeserializeObject<GamePacket>(json);
-                    HandleChatMessage(chatPacket);
+                    HandleChatMessage(JsonConvert.DeserializeObject<GamePacket>(json));
                     break;
                 
                 case "PONG":
-                    var pongPacket = JsonConvert.DeserializeObject<GamePacket>(json);
-                    HandlePong(pongPacket);
+                    HandlePong(JsonConvert.DeserializeObject<GamePacket>(json));
                     break;
 
                 case "PLAYER_DIED":
-                    var deathPacket = JsonConvert.DeserializeObject<GamePacket>(json);
-                    HandlePlayerDied(deathPacket);
+                    HandlePlayerDied(JsonConvert.DeserializeObject<GamePacket>(json));
                     break;
                 case "PLAYER_RESPAWNED":
-                    var respawnPacket = JsonConvert.DeserializeObject<GamePacket>(json);
-                    HandlePlayerRespawned(respawnPacket);
+                    HandlePlayerRespawned(JsonConvert.DeserializeObject<GamePacket>(json));
                     break;
                 case "PLAYER_INVENTORY":
-                    var inventoryPacket = JsonConvert.DeserializeObject<GamePacket>(json);
-                    HandlePlayerInventory(inventoryPacket);
+                    HandlePlayerInventory(JsonConvert.DeserializeObject<GamePacket>(json));
                     break;
                 case "PLAYER_MONEY":
-                    var moneyPacket = JsonConvert.DeserializeObject<GamePacket>(json);
-                    HandlePlayerMoney(moneyPacket);
+                    HandlePlayerMoney(JsonConvert.DeserializeObject<GamePacket>(json));
                     break;
                 case "PLAYER_FACTION":
-                    var factionPacket = JsonConvert.DeserializeObject<GamePacket>(json);
-                    HandlePlayerFaction(factionPacket);
+                    HandlePlayerFaction(JsonConvert.DeserializeObject<GamePacket>(json));
                     break;
 
                 default:
