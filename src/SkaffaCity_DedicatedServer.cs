@@ -247,6 +247,11 @@ public class SkaffaCityServer : MonoBehaviour
             }
         }
         
+        // The tick (and frame rate) follow the tick rate as loaded
+        Application.targetFrameRate = Mathf.RoundToInt(tickRate);
+        CancelInvoke(nameof(ServerTick));
+        InvokeRepeating(nameof(ServerTick), 0f, 1f / tickRate);
+        
         // Continue with server startup regardless of config loading result
         StartCoroutine(RegisterWithMasterServer());
     }
@@ -313,7 +318,7 @@ public class SkaffaCityServer : MonoBehaviour
                 performance = new
                 {
                     fps = tickRate,
-                    memoryUsage = Time.realtimeSinceStartup
+                    memoryUsage = GC.GetTotalMemory(false) / 1024d / 1024d
                 }
             };
             
@@ -364,9 +369,6 @@ public class SkaffaCityServer : MonoBehaviour
             receiveThread.Start();
             
             LogMessage($"✅ UDP Server started on port {serverPort}");
-            
-            // Register with master server
-            StartCoroutine(RegisterWithMasterServer());
             
             // Start main server tick
             InvokeRepeating(nameof(ServerTick), 0f, 1f / tickRate);
@@ -548,6 +550,12 @@ public class SkaffaCityServer : MonoBehaviour
         // the master server has the same authoritative spawn position.
         StartCoroutine(SyncPlayerJoinWithMaster(newPlayerId, username, spawnPosition));
 
+        // Joined again under the same id: the old player object goes
+        if (connectedPlayers.TryGetValue(newPlayerId, out ServerPlayer oldPlayer))
+        {
+            Destroy(oldPlayer.customData["prefab"] as GameObject);
+        }
+        
         // Create new server player
         GameObject playerObj = null;
         ServerPlayerLogic playerLogic = null;
@@ -1072,18 +1080,22 @@ public class SkaffaCityServer : MonoBehaviour
         
         BroadcastToAll(shutdownPacket);
         
+        // Close UDP client (this ends a blocked Receive)
+        udpServer?.Close();
+        udpServer?.Dispose();
+        
         // Stop receive thread
         if (receiveThread != null && receiveThread.IsAlive)
         {
             receiveThread.Join(1000);
         }
         
-        // Close UDP client
-        udpServer?.Close();
-        udpServer?.Dispose();
-        
-        // Unregister from master server
-        StartCoroutine(UnregisterFromMasterServer());
+        // Unregister from master server (run to its end here: a coroutine stops with a destroyed object)
+        IEnumerator unregister = UnregisterFromMasterServer();
+        while (unregister.MoveNext())
+        {
+            SpinWait.SpinUntil(() => !(unregister.Current is AsyncOperation operation) || operation.isDone);
+        }
         
         LogMessage("✅ Server stopped gracefully");
     }

@@ -21,6 +21,25 @@ public class ServerTests : SceneTest
     }
 
     [Fact]
+    public void Launcher_TwoAwakenedTogether_OneStartsTheServer()
+    {
+        System.Environment.SetEnvironmentVariable("UNITY_HEADLESS", "true");
+        System.Environment.SetEnvironmentVariable("SERVER_PORT", FreePort().ToString());
+        GameObject scene = new GameObject("Scene");
+        scene.SetActive(false);
+        foreach (string name in new[] { "HeadlessServerLauncher", "SecondLauncher" })
+        {
+            GameObject launcher = new GameObject(name);
+            launcher.transform.SetParent(scene.transform);
+            launcher.AddComponent<HeadlessServerLauncher>();
+        }
+        scene.SetActive(true);
+
+        Assert.True(PlayerLoop.Run(() => Object.FindObjectOfType<SkaffaCityServer>()?.GetServerStatus().isRunning == true, 10));
+        Assert.Single(Object.FindObjectsOfType<HeadlessServerLauncher>());
+    }
+
+    [Fact]
     public void HeadlessStart_MasterDown_RunsOnDefaults()
     {
         TcpListener deadMaster = new TcpListener(IPAddress.Loopback, 0);
@@ -68,6 +87,15 @@ public class ServerTests : SceneTest
         ServerNetworkManager network = server.GetComponent<ServerNetworkManager>();
         Assert.True(PlayerLoop.Run(() => network.IsRegistered() && server.GetServerStatus().maxPlayers == 16, 10));
         Assert.Equal(20f, server.GetCurrentTickRate());
+
+        // The loaded tick rate drives the tick: about 20 ticks in a second
+        int ticks = server.GetServerStatus().tickCount;
+        for (int i = 0; i < 100; i++)
+        {
+            PlayerLoop.AdvanceTime(0.01f);
+            PlayerLoop.Step();
+        }
+        Assert.InRange(server.GetServerStatus().tickCount - ticks, 18, 24);
         Assert.Contains("Map: SkaffaCity_Main", log.ToString());
         string[] listed = GetFromMaster("/api/v1/servers/discover")["servers"].Select(s => (string)s["id"]).ToArray();
         Assert.Contains($"server-{port}", listed);
@@ -106,10 +134,17 @@ public class ServerTests : SceneTest
             peer.Join();
             Assert.True(PlayerLoop.Run(() => (int)GetFromMaster("/api/v1/servers/discover")["servers"].First(s => (string)s["id"] == $"net-{port}")["currentPlayers"] == 1, 5));
 
+            // Registered once, after the config
+            Assert.Single(Regex.Matches(log.ToString(), @"\[SERVER\] ✅ Successfully registered with master server"));
+
+            // The receive thread ends at once; the unregister runs to its end
+            System.Diagnostics.Stopwatch shutdown = System.Diagnostics.Stopwatch.StartNew();
             Application.Quit();
             PlayerLoop.Run();
+            Assert.True(shutdown.ElapsedMilliseconds < 1000);
             Assert.NotNull(peer.Expect("SERVER_SHUTDOWN"));
             Assert.Contains("Server stopped gracefully", log.ToString());
+            Assert.Contains("Unregistered from master server", log.ToString());
             Assert.Empty(GetFromMaster("/api/v1/servers/discover")["servers"]);
         }
     }
@@ -127,6 +162,11 @@ public class ServerTests : SceneTest
             Assert.Equal("a", (string)a.Join()["data"]["playerId"]);
             Assert.Equal("b", (string)b.Join()["data"]["playerId"]);
             Assert.Equal("b", (string)a.Expect("PLAYER_JOINED")["data"]["playerId"]);
+            Assert.Contains("Player join event: a (a)", log.ToString());
+
+            // Joined again: the old player object goes
+            a.Join();
+            Assert.True(PlayerLoop.Run(() => Object.FindObjectsOfType<ServerPlayerLogic>().Length == 2, 5));
             for (int i = 0; i < 14; i++)
             {
                 filler.Send("PLAYER_JOIN", new { username = $"filler{i}" }, $"filler{i}");

@@ -169,6 +169,7 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) => routine.done = true;
         public void Invoke(string methodName, float time) => PlayerLoop.AddInvoke(this, methodName, time, 0f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => PlayerLoop.AddInvoke(this, methodName, time, repeatRate);
+        public void CancelInvoke(string methodName) => PlayerLoop.CancelInvoke(this, methodName);
     }
 
     public class Transform : Component

@@ -223,6 +223,9 @@ namespace UnityEngine
         internal static void AddInvoke(MonoBehaviour owner, string method, float delay, float rate) =>
             invocations.Add(new Invocation { owner = owner, method = method, time = Now + delay, rate = rate });
 
+        internal static void CancelInvoke(MonoBehaviour owner, string method) =>
+            invocations.RemoveAll(i => ReferenceEquals(i.owner, owner) && i.method == method);
+
         // Unity's messages (Awake, Start, Update, OnDestroy, ...) by name; an exception is logged and the loop goes on
         private static void Call(Component target, string method)
         {

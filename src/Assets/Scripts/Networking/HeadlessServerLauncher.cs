@@ -16,16 +16,18 @@ public class HeadlessServerLauncher : MonoBehaviour
     [SerializeField] private SkaffaCityServer serverPrefab;
 
     private SkaffaCityServer serverInstance;
+    private static HeadlessServerLauncher instance;
 
     private void Awake()
     {
-        // Prevent duplicate server launchers
-        if (FindObjectsOfType<HeadlessServerLauncher>().Length > 1)
+        // Prevent duplicate server launchers: the first one stays
+        if (instance != null && instance != this)
         {
             Debug.LogWarning("⚠️ Multiple HeadlessServerLauncher instances detected, destroying duplicate");
             Destroy(gameObject);
             return;
         }
+        instance = this;
 
         bool isHeadless = IsHeadlessMode();
         Debug.Log($"🔍 Server mode check: Headless={isHeadless}, HasServerArgs={HasServerArguments()}");

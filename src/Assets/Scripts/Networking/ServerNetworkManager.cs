@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.Networking;
 using Newtonsoft.Json;
@@ -364,7 +365,12 @@ public class ServerNetworkManager : MonoBehaviour
     {
         if (isRegistered)
         {
-            StartCoroutine(UnregisterFromMasterServer());
+            // A coroutine stops with its destroyed object: the unregister runs to its end here
+            IEnumerator unregister = UnregisterFromMasterServer();
+            while (unregister.MoveNext())
+            {
+                SpinWait.SpinUntil(() => !(unregister.Current is AsyncOperation operation) || operation.isDone);
+            }
         }
     }
 

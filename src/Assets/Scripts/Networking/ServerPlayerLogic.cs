@@ -45,6 +45,11 @@ public class ServerPlayerLogic : MonoBehaviour
         lastMoveCheckPos = transform.position;
         serverPosition = transform.position;
         serverRotation = transform.eulerAngles;
+    }
+
+    private void Start()
+    {
+        // Na Awake: de server heeft zich dan op de events geabonneerd
         OnJoin?.Invoke(this);
     }
 
