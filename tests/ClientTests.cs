@@ -63,10 +63,23 @@ public class ClientTests : SceneTest
         Assert.False(client.IsConnected());
         Assert.Contains("Verbinding timeout", log.ToString());
 
+        // An address that does not resolve: disconnected at once, and the next connect goes on
+        client.ConnectToServer("nohost.invalid", port);
+        Assert.False(client.IsConnected());
+
+        int connects = 0, disconnects = 0;
+        UDPGameClient.OnConnected += () => connects++;
+        UDPGameClient.OnDisconnected += () => disconnects++;
         Assert.True(Type($"connect 127.0.0.1 {port}", () => client.IsConnected()));
         Camera camera = Object.FindObjectOfType<Camera>();
         Assert.Equal("LocalPlayer_user-1", camera.transform.parent.gameObject.name);
         Assert.True(camera.transform.parent.GetComponent<SkaffaTPSController>().enabled);
+
+        // Connected once; a second client goes as a duplicate and tells no one of a disconnect
+        new GameObject("UDPGameClient").AddComponent<UDPGameClient>();
+        RunFor(0.2f);
+        Assert.Equal(1, connects);
+        Assert.Equal(0, disconnects);
 
         List<string> events = new List<string>();
         UDPGameClient.OnPlayerJoined += (id, player) => events.Add("joined " + id);
@@ -137,6 +150,15 @@ public class ClientTests : SceneTest
         Assert.Null(Object.FindObjectOfType<Camera>());
         PlayerLoop.AdvanceTime(5f);
         Assert.True(PlayerLoop.Run(() => events.Contains("respawned user-1") && Object.FindObjectOfType<Camera>() != null, 5));
+
+        // A destroyed manager no longer follows the client's events
+        NetworkSyncManager.Instance.StartSyncing();
+        Object.Destroy(NetworkSyncManager.Instance.gameObject);
+        using (Peer carol = new Peer(port, "carol"))
+        {
+            carol.Join();
+            Assert.False(PlayerLoop.Run(() => Object.FindObjectsOfType<NetworkPlayer>().Any(), 1));
+        }
 
         scene.Type("list");
         scene.Type("stats");

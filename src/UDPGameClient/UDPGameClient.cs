@@ -156,7 +156,14 @@ public class UDPGameClient : MonoBehaviour
         LogMessage($"Verbinding maken met game server: {gameServerAddress}:{gameServerPort}");
         
         udpClient = new UdpClient(0);
-        serverEndPoint = new IPEndPoint(IPAddress.Parse(ResolveHostname(gameServerAddress)), gameServerPort);
+        if (!IPAddress.TryParse(ResolveHostname(gameServerAddress), out IPAddress serverAddress))
+        {
+            LogError($"❌ Onbekend server adres: {gameServerAddress}");
+            Disconnect();
+            isConnecting = false;
+            yield break;
+        }
+        serverEndPoint = new IPEndPoint(serverAddress, gameServerPort);
         
         StartCoroutine(ReceivePackets());
         
@@ -183,7 +190,6 @@ public class UDPGameClient : MonoBehaviour
         if (isConnected)
         {
             LogMessage("✅ Succesvol verbonden met game server!");
-            OnConnected?.Invoke();
             StartCoroutine(PingServer());
             StartCoroutine(SendPositionUpdates());
         }
@@ -208,9 +214,10 @@ public class UDPGameClient : MonoBehaviour
         try
         {
             IPAddress[] addresses = Dns.GetHostAddresses(hostname);
-            if (addresses.Length > 0)
+            IPAddress address = Array.Find(addresses, a => a.AddressFamily == AddressFamily.InterNetwork); // De socket is IPv4
+            if (address != null)
             {
-                return addresses[0].ToString();
+                return address.ToString();
             }
         }
         catch (Exception ex)
@@ -239,6 +246,10 @@ public class UDPGameClient : MonoBehaviour
                 packetsReceived++;
                 string json = Encoding.UTF8.GetString(result.Buffer);
                 HandleIncomingPacket(json);
+            }
+            catch (Exception ex) when (ex.InnerException is SocketException socketError && socketError.SocketErrorCode == SocketError.ConnectionReset)
+            {
+                continue; // De server-poort was even onbereikbaar: blijf ontvangen
             }
             catch (Exception ex)
             {
@@ -697,6 +708,7 @@ public class UDPGameClient : MonoBehaviour
 
     void OnDestroy()
     {
+        if (_instance != this) return; // Een vernietigd duplicaat: de echte client blijft verbonden
         LogMessage("[OnDestroy] Disconnect() wordt aangeroepen");
         Disconnect();
     }

@@ -75,6 +75,13 @@ public class NetworkSyncManager : MonoBehaviour
         UDPGameClient.OnWorldUpdateReceived += OnWorldUpdateReceived;
     }
     
+    private void OnDestroy()
+    {
+        UDPGameClient.OnPlayerRespawned -= OnPlayerRespawnedFromServer;
+        UDPGameClient.OnPlayerJoined -= OnPlayerJoinedFromServer;
+        UDPGameClient.OnWorldUpdateReceived -= OnWorldUpdateReceived;
+    }
+    
     private void OnPlayerJoinedFromServer(string joinedPlayerId, RemotePlayer remotePlayer)
     {
         string localId = GameManager.GetCurrentPlayerId();
