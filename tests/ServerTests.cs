@@ -87,6 +87,10 @@ public class ServerTests : SceneTest
         ServerNetworkManager network = server.GetComponent<ServerNetworkManager>();
         Assert.True(PlayerLoop.Run(() => network.IsRegistered() && server.GetServerStatus().maxPlayers == 16, 10));
         Assert.Equal(20f, server.GetCurrentTickRate());
+        Assert.Contains("Map: SkaffaCity_Main", log.ToString());
+        string[] listed = GetFromMaster("/api/v1/servers/discover")["servers"].Select(s => (string)s["id"]).ToArray();
+        Assert.Contains($"server-{port}", listed);
+        Assert.Contains($"net-{port}", listed);
 
         // The loaded tick rate drives the tick: about 20 ticks in a second
         int ticks = server.GetServerStatus().tickCount;
@@ -96,10 +100,6 @@ public class ServerTests : SceneTest
             PlayerLoop.Step();
         }
         Assert.InRange(server.GetServerStatus().tickCount - ticks, 18, 24);
-        Assert.Contains("Map: SkaffaCity_Main", log.ToString());
-        string[] listed = GetFromMaster("/api/v1/servers/discover")["servers"].Select(s => (string)s["id"]).ToArray();
-        Assert.Contains($"server-{port}", listed);
-        Assert.Contains($"net-{port}", listed);
 
         // The lobby lists the registered servers and answers joins
         int lobbyPort = FreePort();
@@ -167,6 +167,7 @@ public class ServerTests : SceneTest
             // Joined again: the old player object goes
             a.Join();
             Assert.True(PlayerLoop.Run(() => Object.FindObjectsOfType<ServerPlayerLogic>().Length == 2, 5));
+
             for (int i = 0; i < 14; i++)
             {
                 filler.Send("PLAYER_JOIN", new { username = $"filler{i}" }, $"filler{i}");
