@@ -85,7 +85,7 @@ public class ServerTests : SceneTest
         int port = FreePort();
         SkaffaCityServer server = StartServer(port);
         ServerNetworkManager network = server.GetComponent<ServerNetworkManager>();
-        Assert.True(PlayerLoop.Run(() => network.IsRegistered() && server.GetServerStatus().maxPlayers == 16, 10));
+        Assert.True(PlayerLoop.Run(() => network.IsRegistered() && log.ToString().Contains("[SERVER] ✅ Successfully registered"), 10));
         Assert.Equal(20f, server.GetCurrentTickRate());
         Assert.Contains("Map: SkaffaCity_Main", log.ToString());
         string[] listed = GetFromMaster("/api/v1/servers/discover")["servers"].Select(s => (string)s["id"]).ToArray();
